@@ -125,7 +125,7 @@ namespace MelraTra
                     // Sign
                     try
                     {
-                        iTextSharp.text.pdf.security.MakeSignature.SignDetached(appearance, pks, keyChain, null, null, null, 0, iTextSharp.text.pdf.security.CryptoStandard.CMS);
+                        iTextSharp.text.pdf.security.MakeSignature.SignDetached(appearance, pks, keyChain, null, null, null, 0, iTextSharp.text.pdf.security.CryptoStandard.Cms);
                     }
                     catch (CryptographicException e)
                     {
@@ -236,7 +236,8 @@ namespace MelraTra
 
                 // The FileStream is never disposed, so the PFX file stays open until the garbage
                 // collector finalizes it.
-                Org.BouncyCastle.Pkcs.Pkcs12Store pk12 = new Org.BouncyCastle.Pkcs.Pkcs12Store(new FileStream(src, FileMode.Open), password);
+                Org.BouncyCastle.Pkcs.Pkcs12Store pk12 = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
+                pk12.Load(new FileStream(src, FileMode.Open), password);
                 String alias = "";
                 ICollection<Org.BouncyCastle.X509.X509Certificate> chain = new List<Org.BouncyCastle.X509.X509Certificate>();
                 // The first alias holding a private key is used; any other key entries in the file
@@ -261,7 +262,7 @@ namespace MelraTra
                 Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters pkParam = pk.Key as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters;
                 // destFile is used as a format string with {0} replaced by 1; literal braces in
                 // the path make Format throw.
-                return Sign1(srcFile, string.Format(destFile, 1), chain, pkParam, "SHA-256", iTextSharp.text.pdf.security.CryptoStandard.CMS, "" , "");
+                return Sign1(srcFile, string.Format(destFile, 1), chain, pkParam, "SHA-256", iTextSharp.text.pdf.security.CryptoStandard.Cms, "" , "");
 
             }
             catch
