@@ -38,8 +38,8 @@ namespace MelraTra
             String reason, String location)
         {
             // Creating the reader and the stamper
-            iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(src);
-            FileStream os = new FileStream(dest, FileMode.Create);
+            using iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(src);
+            using FileStream os = new FileStream(dest, FileMode.Create);
             // The '\0' PDF version keeps the source file's version; CreateSignature without append
             // mode rewrites the document rather than adding an incremental update.
             iTextSharp.text.pdf.PdfStamper stamper = iTextSharp.text.pdf.PdfStamper.CreateSignature(reader, os, '\0');
@@ -56,7 +56,7 @@ namespace MelraTra
             catch (CryptographicException ex)
             {
                 // Closing the stamper here writes the output file even though signing failed; the
-                // file at dest is left on disk and the FileStream is not closed.
+                // file at dest is left on disk.
                 stamper.Close();
                 switch (ex.Message)
                 {
@@ -88,7 +88,7 @@ namespace MelraTra
             {
                 return "Invalid signature.";
             }
-            iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(sourceDocument);
+            using iTextSharp.text.pdf.PdfReader reader = new iTextSharp.text.pdf.PdfReader(sourceDocument);
             using (FileStream os = new FileStream(destinationPath, FileMode.Create, FileAccess.ReadWrite))
             {
                 // Creating the stamper
@@ -160,7 +160,8 @@ namespace MelraTra
             try
             {
                 iTextSharp.text.Document doc = new iTextSharp.text.Document(iTextSharp.text.PageSize.A4, 10, 10, 10, 10);
-                iTextSharp.text.pdf.PdfWriter.GetInstance(doc, new FileStream(strSouborPDF, FileMode.Create));
+                using FileStream os = new FileStream(strSouborPDF, FileMode.Create);
+                iTextSharp.text.pdf.PdfWriter.GetInstance(doc, os);
 
                 doc.Open();
 
@@ -260,9 +261,14 @@ namespace MelraTra
                 // Only RSA CRT keys pass this cast; any other key type becomes null and signing
                 // fails inside Sign1.
                 Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters pkParam = pk.Key as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters;
-                // destFile is used as a format string with {0} replaced by 1; literal braces in
-                // the path make Format throw.
-                return Sign1(srcFile, string.Format(destFile, 1), chain, pkParam, "SHA-256", iTextSharp.text.pdf.security.CryptoStandard.Cms, "" , "");
+                try
+                {
+                    return Sign1(srcFile, destFile, chain, pkParam, "SHA-256", iTextSharp.text.pdf.security.CryptoStandard.Cms, "" , "");
+                }
+                catch (Exception ex)
+                {
+                    return "Chyba při podpisu PDF dokumentu. \n\r" + ex.Message;
+                }
 
             }
             catch
