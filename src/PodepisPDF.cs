@@ -215,8 +215,6 @@ namespace MelraTra
         [System.Runtime.InteropServices.ComVisible(true)]
         public string IPodepisCertifikatemSoubor(string strPFXSoubor, string strHeslo, string strVstup, string strVystup)
         {
-            string src = strPFXSoubor;
-
             char[] password;
             // An empty password becomes null so Pkcs12Store opens a file with no password;
             // strHeslo must not be null, or Length throws before the try.
@@ -229,16 +227,13 @@ namespace MelraTra
                 password = null;
             }
 
-            string srcFile = strVstup;
-            string destFile = strVystup;
-
             try
             {
 
                 // The FileStream is never disposed, so the PFX file stays open until the garbage
                 // collector finalizes it.
                 Org.BouncyCastle.Pkcs.Pkcs12Store pk12 = new Org.BouncyCastle.Pkcs.Pkcs12StoreBuilder().Build();
-                pk12.Load(new FileStream(src, FileMode.Open), password);
+                pk12.Load(new FileStream(strPFXSoubor, FileMode.Open), password);
                 String alias = "";
                 ICollection<Org.BouncyCastle.X509.X509Certificate> chain = new List<Org.BouncyCastle.X509.X509Certificate>();
                 // The first alias holding a private key is used; any other key entries in the file
@@ -263,7 +258,7 @@ namespace MelraTra
                 Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters pkParam = pk.Key as Org.BouncyCastle.Crypto.Parameters.RsaPrivateCrtKeyParameters;
                 try
                 {
-                    return Sign1(srcFile, destFile, chain, pkParam, "SHA-256", iTextSharp.text.pdf.security.CryptoStandard.Cms, "" , "");
+                    return Sign1(strVstup, strVystup, chain, pkParam, "SHA-256", iTextSharp.text.pdf.security.CryptoStandard.Cms, "" , "");
                 }
                 catch (Exception ex)
                 {
